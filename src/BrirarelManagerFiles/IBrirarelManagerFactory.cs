@@ -1,0 +1,7 @@
+namespace CydaTra.BrirarelManagerFiles
+{
+    interface IBrirarelManagerFactory
+    {
+        BrirarelManager GetBrirarelManager();
+    }
+}

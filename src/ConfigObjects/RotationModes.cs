@@ -1,0 +1,10 @@
+namespace CydaTra.ConfigObjects
+{
+    public enum RotationModes
+    {
+        None,
+        By90ClockwiseDegree,
+        By90AntiClockwiseDegree,
+        By180Degree
+    }
+}

@@ -1,0 +1,10 @@
+namespace CydaTra.ConfigObjects
+{
+    public enum VideoStreamFormats
+    {
+        NotSelected,
+        MJPEG,
+        MPEG4_Part2,
+        H264
+    }
+}

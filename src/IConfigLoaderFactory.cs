@@ -1,0 +1,7 @@
+namespace CydaTra
+{
+    interface IConfigLoaderFactory
+    {
+        IConfigLoader GetConfigLoader();
+    }
+}

@@ -1,0 +1,9 @@
+using System;
+
+namespace CydaTra
+{
+    public interface IReferencedData : IDisposable
+    {
+        IReferencedData CreateReferencedCopy();
+    }
+}

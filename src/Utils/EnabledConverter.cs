@@ -1,0 +1,16 @@
+namespace CydaTra.Utils
+{
+    public class EnabledConverter: System.Windows.Data.IValueConverter
+    {
+        public object Convert(object value, System.Type targetType, object parameter, System.Globalization.CultureInfo culture)
+        {
+            var vlist = value as CydaTra.ConfigObjects.ChannelDescription;
+            return vlist != null && (vlist.IsArchivingEnabled && vlist.AllowedArchive);
+        }
+
+        public object ConvertBack(object value, System.Type targetType, object parameter, System.Globalization.CultureInfo culture)
+        {
+            return new object();
+        }
+    }
+}

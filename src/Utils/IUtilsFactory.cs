@@ -1,0 +1,7 @@
+namespace CydaTra.Utils
+{
+    interface IUtilsFactory
+    {
+        IUtils GetUtils();
+    }
+}
