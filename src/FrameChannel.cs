@@ -482,7 +482,7 @@ namespace CydaTra
                 queryParams.streamtype = "main";
                 rawh264 = true;
             }
-            else if (Description.AlternativetreamFormat != VideoStreamFormats.None)
+            else if (Description.AlternativetreamFormat != VideoStreamFormats.NotSelected)
             {
                 queryParams.streamtype = "alternative";
                 rawh264 = _altStreamVideoSupported && Description.AlternativetreamFormat == VideoStreamFormats.H264;

@@ -245,7 +245,7 @@ namespace CydaTra.PTZ
 
         public void Move(int tilt, int pan)
         {
-            if (PtzCapabilities.SupportedContiniousMoveDirections == ContiniousMoveDirections.None)
+            if (PtzCapabilities.SupportedContiniousMoveDirections == PanTiltDirection.None)
                 StepMove(tilt, pan);
             else
                 StartMove(tilt, pan);

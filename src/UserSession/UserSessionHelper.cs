@@ -5,8 +5,6 @@ using System.Net.Browser;
 using System.Threading;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Ink;
-using System.Windows.Media.Animation;
 using CydaTra.Utils;
 namespace CydaTra.UserSession {
 	public class UserSessionHelper {
