@@ -5,7 +5,7 @@ namespace CydaTra
     /// </summary>
     internal class StreamActiveStatus
     {
-        private volatile bool _streamActive = true;
+        private volatile bool _streamActive;
 
         public bool StreamActive
         {

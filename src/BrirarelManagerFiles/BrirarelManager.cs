@@ -373,7 +373,7 @@ namespace CydaTra.BrirarelManagerFiles
                         if (args.Data.IsSound)
                         {
                             AudioCodec codec;
-                            if (!_utils.TryParseEnum(args.Data.ContentType.Substring(5), out codec))
+                            if (!_utils.TryParseEnum(args.Data.ContentType.Substring("audio/".Length), out codec))
                                 codec = AudioCodec.Unknown;
                             channel.SetSoundFrame(new SoundFrameInfo()
                                                       {
