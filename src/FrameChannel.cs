@@ -206,7 +206,7 @@ namespace CydaTra
                         _archiveFrameBuffer = null;   
                     }
                 }
-                if (_realTimeSubscribers.Count == 0 && _rtFrameBuffer != null && _archiveSubscriber == null)
+                if (_realTimeSubscribers.Count == 0 && _rtFrameBuffer == null && _archiveSubscriber == null)
                 {
                     _soundDistributeThread = null;
                     if (_soundThreadState != null)

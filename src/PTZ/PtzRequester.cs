@@ -54,7 +54,7 @@ namespace CydaTra.PTZ
         private void GetCaps()
         {
             string requsetUri = _serverUri + "/ptz?login=" + _login + "&password=" + _password + "&usertype=" + _userType + "&channelid=" + _channelId + "&command=getcapabilities&random="+Guid.NewGuid();
-            var wc = new WebClient();
+            var wc = WebRequestFactory.CreateWebClient();
             wc.DownloadStringCompleted += wc_DownloadCapsStringCompleted;
             wc.DownloadStringAsync(new Uri(requsetUri));
         }
@@ -100,7 +100,7 @@ namespace CydaTra.PTZ
         private void GetPresets()
         {
             string requsetUri = _serverUri + "/ptz?login=" + _login + "&password=" + _password + "&usertype=" + _userType + "&channelid=" + _channelId + "&command=getpresets&random=" + Guid.NewGuid();
-            var wc = new WebClient();
+            var wc = WebRequestFactory.CreateWebClient();
             wc.DownloadStringCompleted += wc_DownloadPresetsStringCompleted;
             wc.DownloadStringAsync(new Uri(requsetUri));
         }

@@ -212,6 +212,14 @@ namespace CydaTra.Utils {
 			res.CookieContainer.Add(uri, cookie);
 			return res;
 		}
+		public static WebClient CreateWebClient() {
+			return new FactoryWebClient();
+		}
+		private class FactoryWebClient : WebClient {
+			protected override WebRequest GetWebRequest(Uri address) {
+				return Create(address);
+			}
+		}
 	}
 	internal class WebSlUtils : BaseUtils {
 		public override bool TryParseEnum<TEnum>(string value, out TEnum result) {

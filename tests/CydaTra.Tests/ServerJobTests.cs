@@ -1,0 +1,220 @@
+using CydaTra.BrirarelManagerFiles;
+using CydaTra.ConfigObjects;
+using CydaTra.Utils;
+using Status = CydaTra.ConfigLoadedEventArgs.StatusResult;
+using Xunit;
+
+namespace CydaTra.Tests;
+
+/// <summary>The jobs that talk to a server, through the library against the stand-in server.</summary>
+public class ServerJobTests : IClassFixture<StandIn>
+{
+    private readonly StandIn _standIn;
+
+    public ServerJobTests(StandIn standIn)
+    {
+        _standIn = standIn;
+    }
+
+    private static void Leave(BrirarelManager manager, FrameChannel channel, Guid viewer)
+    {
+        channel.FullDetachFromQueue(viewer);
+        manager.UpdateCameras();
+        manager.SendDeleteUserSession();
+    }
+
+    [Fact]
+    public void ConfigurationLoadsOrIsRefused()
+    {
+        var manager = _standIn.LoggedIn();
+        var config = manager.ServerConfig;
+        Assert.Equal(2, config.Servers.Count);
+        Assert.Equal(new[] { "Gate", "Roof 4K", "Parking" }, config.AvailableChannels.Select(c => c.Name));
+        var gate = config.AvailableChannels[0];
+        Assert.Equal("Front gate, north side", gate.Description);
+        Assert.Equal((VideoStreamFormats.H264, VideoStreamFormats.MJPEG, RotationModes.By90ClockwiseDegree), (gate.MainStreamFormat, gate.AlternativetreamFormat, gate.AltStreamRotationMode));
+        Assert.True(gate.IsSoundOn && gate.IsPtzOn && gate.AllowedArchive);
+        Assert.Equal("Outdoor", Assert.Single(config.RootSecObject.ChildSecObjects).Name);
+        Assert.Equal(3, config.RootSecObject.GetChildChannels().Count);
+        Assert.Equal("Administrators", config.UserGroup.Name);
+        Assert.True(config.UserGroup.CanPTZ);
+        manager.SendDeleteUserSession();
+
+        Assert.Equal(Status.IncorrectLogin, _standIn.Login(PlatformDependentCreator.Instance.GetBrirarelManager(), "admin", "wrong"));
+        Assert.Equal(Status.MobileDenied, _standIn.Login(PlatformDependentCreator.Instance.GetBrirarelManager(), "desk", "desk"));
+    }
+
+    [Fact]
+    public void SessionLimitHoldsUntilASessionIsDeleted()
+    {
+        using var standIn = new StandIn(sessionLimit: 1);
+        var first = standIn.LoggedIn();
+        var second = PlatformDependentCreator.Instance.GetBrirarelManager();
+        Assert.Equal(Status.SessionLimitExcess, standIn.Login(second));
+
+        first.SendDeleteUserSession();
+        Thread.Sleep(500);
+        Assert.Equal(Status.Ok, standIn.Login(second));
+    }
+
+    [Fact]
+    public void LiveVideoAndInfoReachTheSubscriber()
+    {
+        var manager = _standIn.LoggedIn();
+        var channel = manager.GetFrameChannel(_standIn.ChannelId("Parking"));
+        var viewer = Guid.NewGuid();
+        var video = new FrameQueue<FrameInfo>(100);
+        var info = new FrameQueue<string>(10);
+        channel.AttachVideoQueue(viewer, video, info);
+        manager.UpdateCameras();
+
+        var frames = StandIn.Take(video, f => f.Count >= 5);
+        Assert.Equal(5, frames.Count);
+        Assert.All(frames, f => Assert.Equal("image/jpeg", f.ContentType));
+        Assert.All(frames, f => Assert.InRange(f.TimeStamp, DateTime.UtcNow.AddSeconds(-10), DateTime.UtcNow));
+        Assert.Contains("Parking", Assert.Single(StandIn.Take(info, i => i.Count >= 1)));
+        Leave(manager, channel, viewer);
+    }
+
+    [Fact]
+    public void SingleServerManagerDeliversLiveFrames()
+    {
+        var manager = new BrirarelManager();
+        Assert.Equal(Status.Ok, _standIn.Login(manager));
+        var channel = manager.GetFrameChannel(_standIn.ChannelId("Gate"));
+        var video = new FrameQueue<FrameInfo>(100);
+        channel.AttachVideoQueue(Guid.NewGuid(), video, isFullScreen: true);
+        manager.UpdateCameras();
+
+        var frames = StandIn.Take(video, f => f.Count(x => x.ContentType.Contains("h264")) >= 3);
+        Assert.True(frames.Count(f => f.ContentType.Contains("h264")) >= 3);
+        manager.ClearFrameReciever();
+        manager.SendDeleteUserSession();
+    }
+
+    [Fact]
+    public void LiveSoundArrivesAsG711U()
+    {
+        var manager = _standIn.LoggedIn();
+        var channel = manager.GetFrameChannel(_standIn.ChannelId("Gate"));
+        var viewer = Guid.NewGuid();
+        var sound = new FrameQueue<SoundFrameInfo>(100);
+        channel.AttachVideoQueue(viewer, new FrameQueue<FrameInfo>());
+        channel.AttachSoundQueue(viewer, sound);
+        manager.UpdateCameras();
+
+        var frames = StandIn.Take(sound, f => f.Count >= 10);
+        Assert.Equal(10, frames.Count);
+        Assert.All(frames, f => Assert.Equal((AudioCodec.G711U, 160, false), (f.SoundFormat, f.Frame.Length, f.IsArchive)));
+        channel.DetachSoundQueue(viewer);
+        Leave(manager, channel, viewer);
+    }
+
+    [Fact]
+    public void ArchivePlaysThroughFragmentsToTheEnd()
+    {
+        var manager = _standIn.LoggedIn();
+        var channel = manager.GetFrameChannel(_standIn.ChannelId("Parking"));
+        var fragments = Query(manager, "Parking");
+        var viewer = Guid.NewGuid();
+        var archive = new FrameQueue<FrameInfo>(1000);
+        channel.AttachVideoArchiveQueue(viewer, archive, fragments[0].FromTime.ToUniversalTime(), speed: 600);
+        manager.UpdateCameras();
+
+        var frames = StandIn.Take(archive, f => f.Any(x => x.EndOfArchive), 20);
+        Assert.True(frames.Last().EndOfArchive);
+        var pictures = frames.Where(f => !f.EndOfArchive).ToList();
+        Assert.True(pictures.Count >= 3);
+        Assert.All(pictures, f => Assert.True(f.IsArchive && f.ContentType == "image/jpeg"));
+        Assert.All(pictures, f => Assert.Contains(fragments, g => f.TimeStamp >= g.FromTime.ToUniversalTime() && f.TimeStamp <= g.ToTime.ToUniversalTime()));
+        Leave(manager, channel, viewer);
+    }
+
+    private List<ArchiveFragment> Query(BrirarelManager manager, string channel)
+    {
+        var fragments = new List<ArchiveFragment>();
+        var answers = new CountdownEvent(2);
+        manager.GetArchiveFragments(_standIn.ChannelId(channel), (s, e) => { lock (fragments) fragments.AddRange(e.Fragments.Fragments); answers.Signal(); },
+                                    DateTime.UtcNow.AddHours(-1), DateTime.UtcNow);
+        Assert.True(answers.Wait(5000), "each server answers");
+        return fragments.OrderBy(f => f).ToList();
+    }
+
+    [Fact]
+    public void ArchiveFragmentsComeFromEveryServer()
+    {
+        var manager = _standIn.LoggedIn();
+        var fragments = Query(manager, "Parking");
+        Assert.Equal(2, fragments.Count);
+        Assert.True(fragments[0].ToTime < fragments[1].FromTime);
+        Assert.Equal(TimeSpan.FromMinutes(10), fragments[0].ToTime - fragments[0].FromTime);
+        manager.SendDeleteUserSession();
+    }
+
+    [Fact]
+    public void PtzCapsAndPresetsArriveAndPresetMovesTheCamera()
+    {
+        var manager = _standIn.LoggedIn();
+        var ptz = manager.GetPtzRequester(_standIn.ChannelId("Gate"));
+        var presets = new ManualResetEventSlim(ptz.Presets != null);
+        ptz.GotPtzPresets += (s, e) => presets.Set();
+        Assert.True(presets.Wait(5000));
+        Assert.True(ptz.PtzCapabilities.MoveToSupports);
+        Assert.Equal(PanTiltDirection.Any, ptz.PtzCapabilities.SupportedMoveDirections);
+        Assert.Equal(new[] { "Gate", "Road" }, ptz.Presets);
+
+        var channel = manager.GetFrameChannel(_standIn.ChannelId("Gate"));
+        var viewer = Guid.NewGuid();
+        var info = new FrameQueue<string>(100);
+        channel.AttachVideoQueue(viewer, new FrameQueue<FrameInfo>(), info);
+        manager.UpdateCameras();
+        ptz.GoToPreset(1);
+        var messages = StandIn.Take(info, i => i.Any(m => m.Contains("Pan=\"-45\"")));
+        Assert.Contains(messages, m => m.Contains("Pan=\"-45\" Tilt=\"5\" Zoom=\"4\""));
+        Leave(manager, channel, viewer);
+    }
+
+    [Fact]
+    public void TooLargeH264FallsBackToTheAlternativeStream()
+    {
+        var manager = _standIn.LoggedIn();
+        var channel = manager.GetFrameChannel(_standIn.ChannelId("Roof 4K"));
+        var notSupported = new ManualResetEventSlim();
+        channel.VideoNotSupported += (s, e) => notSupported.Set();
+        var viewer = Guid.NewGuid();
+        var video = new FrameQueue<FrameInfo>(100);
+        channel.AttachVideoQueue(viewer, video, isFullScreen: true);
+        manager.UpdateCameras();
+
+        Assert.True(notSupported.Wait(10000));
+        var frames = StandIn.Take(video, f => f.Count(x => x.ContentType == "image/jpeg") >= 3);
+        Assert.DoesNotContain(frames, f => f.ContentType.Contains("h264"));
+        Assert.True(frames.Count >= 3);
+        Leave(manager, channel, viewer);
+    }
+
+    [Fact]
+    public void RelayStateCookieGoesWithRequests()
+    {
+        WebRequestFactory.RelayState = "relay-42";
+        try
+        {
+            var manager = _standIn.LoggedIn();
+            var caps = new ManualResetEventSlim();
+            manager.GetPtzRequester(_standIn.ChannelId("Gate")).GotPtzCaps += (s, e) => caps.Set();
+            Assert.True(caps.Wait(5000));
+            manager.SendDeleteUserSession();
+            var deadline = DateTime.UtcNow.AddSeconds(5);
+            while (!Seen("GET /delete_session") && DateTime.UtcNow < deadline)
+                Thread.Sleep(50);
+        }
+        finally
+        {
+            WebRequestFactory.RelayState = null;
+        }
+        Assert.True(Seen("GET /configex") && Seen("GET /ptz") && Seen("GET /delete_session"));
+    }
+
+    private bool Seen(string request) =>
+        _standIn.Log.ToString().Split('\n').Any(l => l.StartsWith(request) && l.Contains("RelayState=relay-42"));
+}
