@@ -40,6 +40,7 @@ Console.WriteLine($"User group {config.UserGroup.Name}, PTZ {config.UserGroup.Ca
 var channel = config.AvailableChannels.FirstOrDefault(c => args.Length < 5 || c.Name == args[4]) ?? config.AvailableChannels[0];
 var frameChannel = manager.GetFrameChannel(channel.Id);
 Console.WriteLine($"Watching {channel.Name}");
+frameChannel.VideoNotSupported += (s, e) => Console.WriteLine("  video not supported: the alternative stream is asked for");
 
 // Live video, info messages and sound
 var viewer = Guid.NewGuid();
@@ -107,7 +108,7 @@ lock (fragments)
 if (fragments.Count > 0)
 {
     var archive = new FrameQueue<FrameInfo>(100);
-    frameChannel.AttachVideoArchiveQueue(Guid.NewGuid(), archive, fragments.Min().FromTime.ToUniversalTime(), speed: 120);
+    frameChannel.AttachVideoArchiveQueue(Guid.NewGuid(), archive, fragments.Min().FromTime.ToUniversalTime(), speed: 300);
     manager.UpdateCameras();
     var end = DateTime.UtcNow.AddSeconds(20);
     while (DateTime.UtcNow < end)
