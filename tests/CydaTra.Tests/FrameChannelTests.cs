@@ -67,4 +67,52 @@ public class FrameChannelTests
         channel.SetVideoFrame(new FrameInfo { Frame = new byte[] { 9 }, ContentType = "image/jpeg" });
         Assert.Equal(9, queue.Dequeue().Frame[0]);
     }
+
+    [Fact]
+    public void QueriesFollowTheSubscribers()
+    {
+        var channel = new FrameChannel(H264Channel());
+        Assert.Empty(channel.GetQueriedChannels());
+
+        var small = Guid.NewGuid();
+        channel.AttachVideoQueue(small, new FrameQueue<FrameInfo>(), new FrameQueue<string>(), 320, 240, fps: 5);
+        var queries = channel.GetQueriedChannels();
+        var live = queries[0];
+        Assert.Equal((channel.RealTimeQueryId, false, "alternative", "false", "320", "240", "5", null), (live.QueryId, live.IsArchive, live.streamtype, live.rawh264, live.resolutionx, live.resolutiony, live.fps, live.fullscreen));
+        // The H.264 channel also asks for one JPEG frame now, and info about the channel.
+        Assert.Equal((channel.AdvancedQuertid, "true", "", "false"), (queries[1].QueryId, queries[1].oneframeonly, queries[1].starttime, queries[1].rawh264));
+        Assert.Equal((channel.InfoQueryId, "true"), (queries[2].QueryId, queries[2].isinfochannel));
+
+        var full = Guid.NewGuid();
+        var before = channel.RealTimeQueryId;
+        channel.AttachVideoQueue(full, new FrameQueue<FrameInfo>(), isFullScreen: true);
+        channel.AttachSoundQueue(full, new FrameQueue<SoundFrameInfo>());
+        live = channel.GetQueriedChannels()[0];
+        Assert.NotEqual(before, live.QueryId);
+        Assert.Equal((channel.RealTimeQueryId, "main", "true", "on", "on", "g711u"), (live.QueryId, live.streamtype, live.rawh264, live.fullscreen, live.sound, live.soundformat));
+
+        before = channel.RealTimeQueryId;
+        channel.FullDetachFromQueue(full);
+        Assert.NotEqual(before, channel.RealTimeQueryId);
+        before = channel.RealTimeQueryId;
+        var archiveBefore = channel.ArchiveQueryId;
+        channel.UpdateFps(10);
+        Assert.NotEqual(before, channel.RealTimeQueryId);
+        Assert.NotEqual(archiveBefore, channel.ArchiveQueryId);
+        Assert.Equal("10", channel.GetQueriedChannels()[0].fps);
+        channel.FullDetachFromQueue(small);
+
+        var start = new DateTime(2026, 12, 18, 9, 5, 7, 250, DateTimeKind.Utc);
+        channel.AttachVideoArchiveQueue(Guid.NewGuid(), new FrameQueue<FrameInfo>(), start, 2, false);
+        queries = channel.GetQueriedChannels();
+        var archive = queries[0];
+        Assert.Equal((channel.ArchiveQueryId, true, "18.12.2026 9:05:07.250", "2", "false", "false"),
+                     (archive.QueryId, archive.IsArchive, archive.starttime, archive.speed, archive.isforward, archive.rawh264));
+        Assert.Equal(("true", "18.12.2026 9:05:07.250"), (queries[1].oneframeonly, queries[1].starttime));
+
+        // One archive frame of an H.264 channel is asked for by the one-frame request alone.
+        channel.AttachVideoArchiveQueue(Guid.NewGuid(), new FrameQueue<FrameInfo>(), start, oneFrameOnly: true);
+        var single = Assert.Single(channel.GetQueriedChannels());
+        Assert.Equal((channel.AdvancedQuertid, "true", true), (single.QueryId, single.oneframeonly, single.IsArchive));
+    }
 }
