@@ -50,7 +50,7 @@ public class FrameChannelTests
         {
             setAt.Add(DateTime.UtcNow);
             channel.SetVideoFrame(new FrameInfo { Frame = new[] { (byte)i }, ContentType = "image/jpeg" });
-            Thread.Sleep(60);
+            Thread.Sleep(150);
         }
         Assert.True(queue.Count < 5);
         var received = new List<(byte, DateTime)>();

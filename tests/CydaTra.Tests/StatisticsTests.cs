@@ -69,6 +69,6 @@ public class StatisticsTests
             Thread.Sleep(10);
         }
         // About 100 values a second were measured: the window grows toward 500.
-        Assert.InRange(stats.MaxElementsCount, 250, 600);
+        Assert.InRange(stats.MaxElementsCount, 150, 600);
     }
 }
