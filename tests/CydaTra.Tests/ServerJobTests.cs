@@ -171,6 +171,12 @@ public class ServerJobTests : IClassFixture<StandIn>
         ptz.GoToPreset(1);
         var messages = StandIn.Take(info, i => i.Any(m => m.Contains("Pan=\"-45\"")));
         Assert.Contains(messages, m => m.Contains("Pan=\"-45\" Tilt=\"5\" Zoom=\"4\""));
+
+        // The centre of the picture's right half, upper quarter: a quarter picture right and up.
+        ptz.MoveTo(0.75, 0.25);
+        ptz.SetAutoFocus();
+        const string moved = "Pan=\"-20\" Tilt=\"30\" Zoom=\"4\" Focus=\"0\" AutoFocus=\"true\"";
+        Assert.Contains(StandIn.Take(info, i => i.Any(m => m.Contains(moved))), m => m.Contains(moved));
         Leave(manager, channel, viewer);
     }
 
