@@ -42,6 +42,7 @@ public class ServerJobTests : IClassFixture<StandIn>
 
         Assert.Equal(Status.IncorrectLogin, _standIn.Login(PlatformDependentCreator.Instance.GetBrirarelManager(), "admin", "wrong"));
         Assert.Equal(Status.MobileDenied, _standIn.Login(PlatformDependentCreator.Instance.GetBrirarelManager(), "desk", "desk"));
+        Assert.Equal(Status.Fail, _standIn.Login(PlatformDependentCreator.Instance.GetBrirarelManager(), scheme: "https"));
     }
 
     [Fact]

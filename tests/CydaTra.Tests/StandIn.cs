@@ -36,7 +36,7 @@ public sealed class StandIn : IDisposable
 
     public Guid ChannelId(string name) => Settings.Channels.First(c => c.Name == name).Id;
 
-    public ConfigLoadedEventArgs.StatusResult Login(BrirarelManager manager, string login = "admin", string password = "admin")
+    public ConfigLoadedEventArgs.StatusResult Login(BrirarelManager manager, string login = "admin", string password = "admin", string scheme = "http")
     {
         // A console caller has no synchronization context; xunit's would hold each test until every
         // BackgroundWorker the library started (one per data connection) ends.
@@ -44,7 +44,7 @@ public sealed class StandIn : IDisposable
         var loaded = new ManualResetEventSlim();
         var result = ConfigLoadedEventArgs.StatusResult.Fail;
         manager.ConfigLoadedEvent += (s, e) => { result = e.Result; loaded.Set(); };
-        manager.GetConfigAsync("127.0.0.1", Port.ToString(), login, "", password, 0);
+        manager.GetConfigAsync("127.0.0.1", Port.ToString(), login, "", password, 0, scheme);
         Assert.True(loaded.Wait(10000), "no configuration answer");
         return result;
     }
