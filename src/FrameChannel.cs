@@ -553,9 +553,7 @@ namespace CydaTra
             {
                 archiveQueryParams.sound = "on";
                 archiveQueryParams.soundformat = "g711u";
-                // change rt query id if sound enabled (this forces server send sound immediately)
-                _realTimeQueryId = Guid.NewGuid();
-                archiveQueryParams.QueryId = _realTimeQueryId;
+                // the new archive query id above forces server send sound immediately; the rt query keeps its id
             }
 
             if (!Description.RequestH264() || !_archiveSubscriber.OneFrameOnly) 

@@ -114,5 +114,17 @@ public class FrameChannelTests
         channel.AttachVideoArchiveQueue(Guid.NewGuid(), new FrameQueue<FrameInfo>(), start, oneFrameOnly: true);
         var single = Assert.Single(channel.GetQueriedChannels());
         Assert.Equal((channel.AdvancedQuertid, "true", true), (single.QueryId, single.oneframeonly, single.IsArchive));
+
+        // Archive sound comes under the archive query; live video keeps the live query's id.
+        var viewer = Guid.NewGuid();
+        var archiveViewer = Guid.NewGuid();
+        channel.AttachVideoQueue(viewer, new FrameQueue<FrameInfo>());
+        channel.AttachVideoArchiveQueue(archiveViewer, new FrameQueue<FrameInfo>(), start);
+        channel.AttachSoundQueue(archiveViewer, new FrameQueue<SoundFrameInfo>());
+        queries = channel.GetQueriedChannels();
+        Assert.Equal((channel.RealTimeQueryId, false, null), (queries[0].QueryId, queries[0].IsArchive, queries[0].sound));
+        Assert.Equal((channel.ArchiveQueryId, true, "on"), (queries[3].QueryId, queries[3].IsArchive, queries[3].sound));
+        channel.FullDetachFromQueue(archiveViewer);
+        channel.FullDetachFromQueue(viewer);
     }
 }
