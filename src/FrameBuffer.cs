@@ -11,7 +11,9 @@ namespace CydaTra
     public class FrameBuffer
     {
         /// <summary>
-        /// The frame rate TimeBufferingQueue assumes until it has measured one.
+        /// The frame rate TimeBufferingQueue assumes until it has measured one. The queue gets room for
+        /// twice the frames of the buffer time at that rate, since it cuts its buffering
+        /// whenever the frames that fit last under 85 % of the buffer time.
         /// </summary>
         private const int AssumedFps = 30;
 
@@ -23,7 +25,7 @@ namespace CydaTra
 
         public FrameBuffer(int bufferSizeMs)
         {
-            var maxQueueSize = Math.Max(1, bufferSizeMs * AssumedFps / 1000);
+            var maxQueueSize = 2 * bufferSizeMs * AssumedFps / 1000 + 1;
             _queue = new TimeBufferingQueue<FrameInfo>(DateTime.UtcNow, maxQueueSize, bufferSizeMs);
         }
 

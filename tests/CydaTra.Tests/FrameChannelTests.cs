@@ -42,7 +42,8 @@ public class FrameChannelTests
     [Fact]
     public void BufferedFramesReachSubscriberInOrderAndLater()
     {
-        var channel = new FrameChannel(new ChannelDescription { Id = Guid.NewGuid(), Name = "cam" });
+        const int bufferMs = 700;
+        var channel = new FrameChannel(new ChannelDescription { Id = Guid.NewGuid(), Name = "cam" }, bufferMs);
         var queue = new FrameQueue<FrameInfo>(100);
         channel.AttachVideoQueue(Guid.NewGuid(), queue);
         var setAt = new List<DateTime>();
@@ -61,7 +62,7 @@ public class FrameChannelTests
                 received.Add((queue.Dequeue().Frame[0], DateTime.UtcNow));
         }
         Assert.Equal(new byte[] { 0, 1, 2, 3, 4 }, received.Select(r => r.Item1));
-        Assert.All(received, r => Assert.True(r.Item2 > setAt[r.Item1].AddMilliseconds(50)));
+        Assert.All(received, r => Assert.True(r.Item2 >= setAt[r.Item1].AddMilliseconds(0.9 * bufferMs)));
 
         channel.IsBufferingOn = false;
         channel.SetVideoFrame(new FrameInfo { Frame = new byte[] { 9 }, ContentType = "image/jpeg" });
