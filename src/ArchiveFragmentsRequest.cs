@@ -38,9 +38,9 @@ namespace CydaTra
 
 			        var request =
                         (HttpWebRequest)WebRequestFactory.Create(new Uri(String.Format("{0}/archivefragments?login={1}&password={2}&channelid={3}&fromtime={4}&totime={5}&usertype={6}",
-                                                                                             server, username, password, channelId,
+                                                                                             server, Uri.EscapeDataString(username ?? string.Empty), Uri.EscapeDataString(password ?? string.Empty), channelId,
                                                                                              fromTime.ToString("dd.MM.yyyy H:mm:ss.fff"),
-                                                                                             toTime.ToString("dd.MM.yyyy H:mm:ss.fff"), userType)));
+                                                                                             toTime.ToString("dd.MM.yyyy H:mm:ss.fff"), Uri.EscapeDataString(userType ?? string.Empty))));
 
 			        var state = new RequestState {Request = request, GotArchiveFragmentsEvent = gotArchiveFragmentsHandler};
 			        if (request != null)
@@ -87,12 +87,13 @@ namespace CydaTra
 			    if (read > 0)
 			    {
 			        var charBuffer = new Char[BufferSize];
+			        int len = 0;
 			        if (rs.StreamDecode != null)
 			        {
-			            int len = rs.StreamDecode.GetChars(rs.BufferRead, 0, read, charBuffer, 0);
+			            len = rs.StreamDecode.GetChars(rs.BufferRead, 0, read, charBuffer, 0);
 			        }
 
-			        rs.RequestData.Append(Encoding.UTF8.GetString(rs.BufferRead, 0, read));
+			        rs.RequestData.Append(charBuffer, 0, len);
 			        if (rs.BufferRead != null)
 			        {
 			            responseStream.BeginRead(rs.BufferRead, 0, BufferSize, ReadCallBack,
@@ -114,6 +115,7 @@ namespace CydaTra
 			{
 				SLogger.LogException(ex);
 				Console.WriteLine(ex);
+				((RequestState)asyncResult.AsyncState).ResponseStream.Close();
 			}
 		}
 
@@ -121,7 +123,7 @@ namespace CydaTra
 		{
 		    string strContent = rs.RequestData.ToString();
 		    var xmlHelper = new XmlHelper(strContent);
-		    var ser = new XmlSerializer(typeof(FragmentsList), null, null, null, xmlHelper.NameSpace);
+		    var ser = new XmlSerializer(typeof(FragmentsList), xmlHelper.NameSpace);
 
 		    
 		    int idx = strContent.IndexOf("<ArchiveFragmentsList", StringComparison.InvariantCultureIgnoreCase);

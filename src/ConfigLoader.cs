@@ -67,7 +67,7 @@ namespace CydaTra
         {
             string serverUri = String.Format("{2}://{0}:{1}", serveraddress, port, scheme);
             string mainPage = String.Format("{0}/configex?login={1}&password={2}&random={3}&whoami={4}&sessionid={5}&networkid={6}&usertype={7}",
-                                               serverUri, username, password, Guid.NewGuid(), GetWhoAmI(), userSessionId, networkId, userType);
+                                               serverUri, Uri.EscapeDataString(username ?? string.Empty), Uri.EscapeDataString(password ?? string.Empty), Guid.NewGuid(), GetWhoAmI(), userSessionId, networkId, Uri.EscapeDataString(userType ?? string.Empty));
             return mainPage;
         }
 
@@ -104,12 +104,13 @@ namespace CydaTra
                 if (read > 0)
                 {
                     var charBuffer = new Char[BufferSize];
+                    int len = 0;
                     if (rs.StreamDecode != null)
                     {
-                        rs.StreamDecode.GetChars(rs.BufferRead, 0, read, charBuffer, 0);
+                        len = rs.StreamDecode.GetChars(rs.BufferRead, 0, read, charBuffer, 0);
                     }
 
-                    rs.RequestData.Append(Encoding.UTF8.GetString(rs.BufferRead, 0, read));
+                    rs.RequestData.Append(charBuffer, 0, len);
                     if (rs.BufferRead != null)
                     {
                         responseStream.BeginRead(rs.BufferRead, 0, BufferSize, ConfigReadCallBack,
@@ -124,6 +125,10 @@ namespace CydaTra
 
                         ProcessConfigResp(rs);
                     }
+                    else
+                    {
+                        rs.FireConfigLoadedEvent(new ConfigLoadedEventArgs { Result = ConfigLoadedEventArgs.StatusResult.Fail });
+                    }
 
                     responseStream.Close();
                 }
@@ -132,6 +137,12 @@ namespace CydaTra
             {
                 SLogger.LogException(ex);
                 Console.WriteLine(ex);
+                var rs = (RequestState) asyncResult.AsyncState;
+                if (!rs.ConfigLoadedEventFired)
+                {
+                    rs.FireConfigLoadedEvent(new ConfigLoadedEventArgs { Result = ConfigLoadedEventArgs.StatusResult.Fail });
+                }
+                rs.ResponseStream.Close();
             }
         }
 
@@ -198,6 +209,10 @@ namespace CydaTra
             catch (Exception ex)
             {
                 SLogger.LogException(ex);
+                if (!rs.ConfigLoadedEventFired)
+                {
+                    rs.FireConfigLoadedEvent(new ConfigLoadedEventArgs { Result = ConfigLoadedEventArgs.StatusResult.Fail });
+                }
             }
         }
 
@@ -213,7 +228,7 @@ namespace CydaTra
             while (serversReader.ReadToFollowing("ServerInfo"))
             {
                 string strContentServerInfo = serversReader.ReadOuterXml();
-                var serSrvInfo = new XmlSerializer(typeof(XmlServerInfo), null, null, null, nameSpace);
+                var serSrvInfo = new XmlSerializer(typeof(XmlServerInfo), nameSpace);
                 var serverInfoReader = XmlReader.Create(new StringReader(strContentServerInfo));
                 if (serSrvInfo.CanDeserialize(serverInfoReader))
                 {
@@ -298,7 +313,7 @@ namespace CydaTra
             {
                 string strAllowedRights = confReader.ReadOuterXml().Trim(new[] { ' ', '\n' });
 
-                var serUserGroup = new XmlSerializer(typeof(UserGroup), null, null, null, nameSpace);
+                var serUserGroup = new XmlSerializer(typeof(UserGroup), nameSpace);
                 var userGroupReader = XmlReader.Create(new StringReader(strAllowedRights));
                 
                 if (serUserGroup.CanDeserialize(userGroupReader))
@@ -409,6 +424,7 @@ namespace CydaTra
             public WebRequest Request;
             public Stream ResponseStream;
             public readonly Decoder StreamDecode = Encoding.UTF8.GetDecoder();
+            public bool ConfigLoadedEventFired;
 
             #endregion
 
@@ -434,6 +450,7 @@ namespace CydaTra
 
             public void FireConfigLoadedEvent(ConfigLoadedEventArgs args)
             {
+                ConfigLoadedEventFired = true;
                 if (ConfigLoadedEvent != null)
                 {
                     ConfigLoadedEvent(Object, args);

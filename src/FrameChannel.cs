@@ -295,21 +295,25 @@ namespace CydaTra
             }
             else
             {
-                if (_rtFrameBuffer == null)
+                lock (_realTimeSubscribers)
                 {
-                    _rtFrameBuffer = new FrameBuffer(_bufferSize);
-                    _rtFrameBuffer.OnFrameBuffered += DistributeFrame;
+                    if (_rtFrameBuffer == null)
+                    {
+                        _rtFrameBuffer = new FrameBuffer(_bufferSize);
+                        _rtFrameBuffer.OnFrameBuffered += DistributeFrame;
+                    }
+
+                    if (_realTimeSubscribers.Count > 0 && IsBufferingOn)
+                        _rtFrameBuffer.Start(Description.Name);
+
+                    _rtFrameBuffer.Add(videoFrame);
                 }
-
-                if (_realTimeSubscribers.Count > 0 && IsBufferingOn)
-                    _rtFrameBuffer.Start(Description.Name);
-
-                _rtFrameBuffer.Add(videoFrame);
             }
         }
 
         private void DistributeFrame(FrameInfo videoFrame)
         {
+            var archiveSubscriber = _archiveSubscriber;
             if (!videoFrame.IsArchive)
             {
                 _lastVideoFrameTime = videoFrame.Received;
@@ -321,13 +325,13 @@ namespace CydaTra
                         frameSubscriber.Value.VideoFrameQueue.Enqueue(videoFrame);
                 }
             }
-            else if (_archiveSubscriber != null)
+            else if (archiveSubscriber != null)
             {
                 _lastarchiveVideoFrameTime = videoFrame.Received;
                 _receivingMjpegInArchive = videoFrame.IsMjpegFrame();
-                _archiveSubscriber.VideoFrameQueue.Enqueue(videoFrame);
+                archiveSubscriber.VideoFrameQueue.Enqueue(videoFrame);
                 if (videoFrame.QueryId == _advancedQueryId)
-                    _archiveSubscriber.StartTime = videoFrame.TimeStamp;
+                    archiveSubscriber.StartTime = videoFrame.TimeStamp;
             }
         }
 

@@ -25,7 +25,7 @@ namespace CydaTra
         readonly ManualResetEvent _gotResponse = new ManualResetEvent(false);
         const int WaitResponseTimeOut = 10000;//из-за этого значения долго закрывается клиент!!!
         BackgroundWorker _receiveWorker;
-        private static int _lastTickCount = Environment.TickCount;
+        private int _lastTickCount = Environment.TickCount;
 
         public event EventHandler Started;
         private Thread _checkerThread;
@@ -193,6 +193,7 @@ namespace CydaTra
             catch (Exception e)
             {
                 SLogger.LogException(e);
+                CloseConnection();
             }
         }
 
@@ -350,7 +351,8 @@ namespace CydaTra
                         _lastTickCount = Environment.TickCount;
                         CloseConnection();
                         Thread.Sleep(2000);
-                        Start();
+                        if (_frameReceiverActive.StreamActive)
+                            Start();
                     }
                     catch (Exception e)
                     {

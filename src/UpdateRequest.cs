@@ -55,6 +55,14 @@ namespace CydaTra
 
         private static void UpdateResponseReady(IAsyncResult asyncResult)
         {
+            try
+            {
+                ((WebRequest)asyncResult.AsyncState).EndGetResponse(asyncResult).Close();
+            }
+            catch (Exception e)
+            {
+                SLogger.LogException(e);
+            }
         }
     }
 }

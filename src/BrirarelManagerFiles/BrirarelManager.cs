@@ -113,7 +113,7 @@ namespace CydaTra.BrirarelManagerFiles
                                             };
                     receiver.InfoReady += frameReceiver_InfoReady;
                     receiver.ServerId = serverId;
-                    receiver.Source = new Uri(string.Format("{0}/data?login={1}&password={2}&usertype={3}", GetServerUrlByServerId(serverId), Username, Password, UserType));
+                    receiver.Source = new Uri(string.Format("{0}/data?login={1}&password={2}&usertype={3}", GetServerUrlByServerId(serverId), Uri.EscapeDataString(Username ?? string.Empty), Uri.EscapeDataString(Password ?? string.Empty), Uri.EscapeDataString(UserType ?? string.Empty)));
                     FrameReceivers.Add(serverId, receiver);
                     receiver.Start();
                 }
@@ -164,8 +164,15 @@ namespace CydaTra.BrirarelManagerFiles
             _utils = PlatformDependentCreator.Instance.GetUtils();
             _delayedUpdateTimer = new System.Threading.Timer(a =>
                                                                  {
-                                                                     UpdateCameras();
                                                                      _delayedUpdateTimer.Change(-1, -1);
+                                                                     try
+                                                                     {
+                                                                         UpdateCameras();
+                                                                     }
+                                                                     catch (Exception exc)
+                                                                     {
+                                                                         SLogger.LogException(exc);
+                                                                     }
                                                                  });
             _delayedArchiveFragmentsRequestTimer.Tick += (o, e) =>
             {
@@ -211,14 +218,17 @@ namespace CydaTra.BrirarelManagerFiles
 
         public FrameChannel GetFrameChannel(Guid channelId)
         {
-            if (FrameChannels.ContainsKey(channelId))
-                return FrameChannels[channelId];
-            var channelDescription = ServerConfig.AvailableChannels.FirstOrDefault(chd => channelId == chd.Id);
-            if (channelDescription == null) return null;
-            var result = new FrameChannel(channelDescription, _bufferSize);
-            result.VideoNotSupported += frCh_VideoNotSupported;
-            FrameChannels.Add(channelId, result);
-            return result;
+            lock (FrameChannels)
+            {
+                if (FrameChannels.ContainsKey(channelId))
+                    return FrameChannels[channelId];
+                var channelDescription = ServerConfig.AvailableChannels.FirstOrDefault(chd => channelId == chd.Id);
+                if (channelDescription == null) return null;
+                var result = new FrameChannel(channelDescription, _bufferSize);
+                result.VideoNotSupported += frCh_VideoNotSupported;
+                FrameChannels.Add(channelId, result);
+                return result;
+            }
         }
 
         void frCh_VideoNotSupported(object sender, EventArgs e)
@@ -294,7 +304,7 @@ namespace CydaTra.BrirarelManagerFiles
             _frameReceiver.FrameReady += frameReceiver_FrameReady;
             _frameReceiver.Started += frameReceiver_Started;
             _frameReceiver.InfoReady += frameReceiver_InfoReady;
-            _frameReceiver.Source = new Uri(string.Format("{0}/data?login={1}&password={2}&usertype={3}", _serverUri, Username, Password, UserType));
+            _frameReceiver.Source = new Uri(string.Format("{0}/data?login={1}&password={2}&usertype={3}", _serverUri, Uri.EscapeDataString(Username ?? string.Empty), Uri.EscapeDataString(Password ?? string.Empty), Uri.EscapeDataString(UserType ?? string.Empty)));
             _frameReceiver.Start();
         }
 
@@ -424,10 +434,13 @@ namespace CydaTra.BrirarelManagerFiles
         public PtzRequester GetPtzRequester(Guid channelId)
         {
             PtzRequester requester;
-            if (!_ptzRequesters.TryGetValue(channelId, out requester))
+            lock (_ptzRequesters)
             {
-                requester = new PtzRequester(GetServerUrlByChannel(channelId), Username, Password, channelId, UserType);
-                _ptzRequesters[channelId] = requester;
+                if (!_ptzRequesters.TryGetValue(channelId, out requester))
+                {
+                    requester = new PtzRequester(GetServerUrlByChannel(channelId), Username, Password, channelId, UserType);
+                    _ptzRequesters[channelId] = requester;
+                }
             }
             return requester;
         }

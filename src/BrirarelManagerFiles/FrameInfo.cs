@@ -23,7 +23,7 @@ namespace CydaTra.BrirarelManagerFiles
             
         }
 
-        public IReferencedData CreateReferencedCopy()
+        public virtual IReferencedData CreateReferencedCopy()
         {
             return new FrameInfo()
                        {
@@ -41,6 +41,11 @@ namespace CydaTra.BrirarelManagerFiles
     public class SoundFrameInfo : FrameInfo
     {
         public AudioCodec SoundFormat;
+
+        public override IReferencedData CreateReferencedCopy()
+        {
+            return (IReferencedData)MemberwiseClone();
+        }
     }
 
     public static class FrameInfoExtensions

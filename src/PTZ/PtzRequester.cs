@@ -44,10 +44,10 @@ namespace CydaTra.PTZ
         public PtzRequester(string serverUri, string login, string password, Guid channelId, string userType)
         {
             _channelId = channelId;
-            _userType = userType;
+            _userType = Uri.EscapeDataString(userType ?? string.Empty);
             _serverUri = serverUri;
-            _login = login;
-            _password = password;
+            _login = Uri.EscapeDataString(login ?? string.Empty);
+            _password = Uri.EscapeDataString(password ?? string.Empty);
             GetCaps();
         }
 
@@ -65,14 +65,13 @@ namespace CydaTra.PTZ
             if (string.IsNullOrEmpty(e.Result) ||
                 e.Result.ToLower().Contains("timeout"))
             {
-                System.Threading.Thread.Sleep(2000);
-                GetCaps();
+                ThreadPool.QueueUserWorkItem(a => { Thread.Sleep(2000); GetCaps(); });
                 return;
             }
             try
             {
                 XmlHelper helper = new XmlHelper(e.Result);
-                var cameraCapsSerialiser = new XmlSerializer(typeof(CameraCapabilities), null, null, null, helper.NameSpace);
+                var cameraCapsSerialiser = new XmlSerializer(typeof(CameraCapabilities), helper.NameSpace);
                 var reader = XmlReader.Create(new StringReader(e.Result));
                 if (cameraCapsSerialiser.CanDeserialize(reader))
                 {
@@ -111,14 +110,13 @@ namespace CydaTra.PTZ
             if (string.IsNullOrEmpty(e.Result) ||
                 e.Result.ToLower().Contains("timeout"))
             {
-                System.Threading.Thread.Sleep(2000);
-                GetPresets();
+                ThreadPool.QueueUserWorkItem(a => { Thread.Sleep(2000); GetPresets(); });
                 return;
             }
             try
             {
                 XmlHelper helper = new XmlHelper(e.Result);
-                var presetsSerialiser = new XmlSerializer(typeof(string[]), null, null, null, helper.NameSpace);
+                var presetsSerialiser = new XmlSerializer(typeof(string[]), helper.NameSpace);
                 var reader = XmlReader.Create(new StringReader(e.Result));
                 if (presetsSerialiser.CanDeserialize(reader))
                 {
@@ -143,11 +141,12 @@ namespace CydaTra.PTZ
         {
             string requestUri = _serverUri + "/ptz?login=" + _login + "&password=" + _password + "&usertype=" + _userType + "&channelid=" + _channelId + "&command=move&tiltstep=" + tiltStep + "&panstep=" + panStep;
             WebRequest req = WebRequestFactory.Create(requestUri);
-            req.BeginGetResponse(OnGetResponse, null);
+            req.BeginGetResponse(OnGetResponse, req);
         }
 
         public void Zoom(int speed)
         {
+            if (PtzCapabilities == null) return;
             if (PtzCapabilities.ContiniousZoomSupports)
             {
                 string requestUri = _serverUri + "/ptz?login=" + _login + "&password=" + _password + "&usertype=" + _userType + "&channelid=" + _channelId + "&command=startzoom&speed=" + speed;
@@ -157,7 +156,7 @@ namespace CydaTra.PTZ
             {
                 string requestUri = _serverUri + "/ptz?login=" + _login + "&password=" + _password + "&usertype=" + _userType + "&channelid=" + _channelId + "&command=zoom&zoomstep=" + speed;
                 WebRequest req = WebRequestFactory.Create(requestUri);
-                req.BeginGetResponse(OnGetResponse, null);
+                req.BeginGetResponse(OnGetResponse, req);
             }
         }
 
@@ -186,18 +185,31 @@ namespace CydaTra.PTZ
             while (rState!=null && (!rState.Aborted))
             {
                 WebRequest req = WebRequestFactory.Create(rState.Uri);
+                rState.Request = req;
                 rState.GotResponse.Reset();
                 req.BeginGetResponse(OnGetResponse, rState);
                 rState.GotResponse.WaitOne();
                 Thread.Sleep(100);
             }
             if (rState != null)
-                WebRequestFactory.Create(rState.StopUri).BeginGetResponse(OnGetResponse, null);
+            {
+                WebRequest stopReq = WebRequestFactory.Create(rState.StopUri);
+                stopReq.BeginGetResponse(OnGetResponse, stopReq);
+            }
         }
 
         private static void OnGetResponse(IAsyncResult ar)
         {
             var state = ar.AsyncState as RequestState;
+            try
+            {
+                var req = state != null ? state.Request : (WebRequest)ar.AsyncState;
+                req.EndGetResponse(ar).Close();
+            }
+            catch (Exception exc)
+            {
+                SLogger.LogException(exc);
+            }
             if (state != null)
             {
                 state.GotResponse.Set();
@@ -219,32 +231,33 @@ namespace CydaTra.PTZ
             
             string requestUri = _serverUri + "/ptz?login=" + _login + "&password=" + _password + "&usertype=" + _userType + "&channelid=" + _channelId + "&command=moveto&x=" + x + "&y=" + y + "&width=" + Width + "&height=" + Height;
             WebRequest req = WebRequestFactory.Create(requestUri);
-            req.BeginGetResponse(OnGetResponse, null);
+            req.BeginGetResponse(OnGetResponse, req);
         }
 
         public void SetAutoFocus()
         {
             string requestUri = _serverUri + "/ptz?login=" + _login + "&password=" + _password + "&usertype=" + _userType + "&channelid=" + _channelId + "&command=setautofocus";
             WebRequest req = WebRequestFactory.Create(requestUri);
-            req.BeginGetResponse(OnGetResponse, null);
+            req.BeginGetResponse(OnGetResponse, req);
         }
 
         public void GoHome()
         {
             string requestUri = _serverUri + "/ptz?login=" + _login + "&password=" + _password + "&usertype=" + _userType + "&channelid=" + _channelId + "&command=gohome";
             WebRequest req = WebRequestFactory.Create(requestUri);
-            req.BeginGetResponse(OnGetResponse, null);
+            req.BeginGetResponse(OnGetResponse, req);
         }
 
         public void GoToPreset(int presetIndex)
         {
             string requestUri = _serverUri + "/ptz?login=" + _login + "&password=" + _password + "&usertype=" + _userType + "&channelid=" + _channelId + "&command=gotopreset&index=" + (presetIndex+1);
             WebRequest req = WebRequestFactory.Create(requestUri);
-            req.BeginGetResponse(OnGetResponse, null);
+            req.BeginGetResponse(OnGetResponse, req);
         }
 
         public void Move(int tilt, int pan)
         {
+            if (PtzCapabilities == null) return;
             if (PtzCapabilities.SupportedContiniousMoveDirections == PanTiltDirection.None)
                 StepMove(tilt, pan);
             else
@@ -257,6 +270,7 @@ namespace CydaTra.PTZ
             public bool Aborted = false;
             public string Uri;
             public string StopUri;
+            public WebRequest Request;
             public readonly ManualResetEvent GotResponse = new ManualResetEvent(false);
         }
     }

@@ -126,7 +126,14 @@ namespace CydaTra.Sound
                 {
                     new System.Threading.Thread((p) =>
                                                     {
-                                                        GetAudioSample();
+                                                        try
+                                                        {
+                                                            GetAudioSample();
+                                                        }
+                                                        catch (Exception ex)
+                                                        {
+                                                            Utils.SLogger.LogException(ex);
+                                                        }
                                                     })
                         {IsBackground = true}.Start();
                 }

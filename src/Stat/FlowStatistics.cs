@@ -117,10 +117,10 @@ namespace CydaTra.Stat {
 					_portionMinValue = 0;
 					_portionMaxValue = 0;
 				} else {
-					if (_max < _portionMaxValue) {
+					if (_max < _portionMaxValue || _portionsMaxValuesQueue.Count == 0) {
 						_max = _portionMaxValue;
 					}
-					if (_min > _portionMinValue) {
+					if (_min > _portionMinValue || _portionsMinValuesQueue.Count == 0) {
 						_min = _portionMinValue;
 					}
 				}

@@ -68,7 +68,12 @@ namespace CydaTra.UserSession {
 				if (responseStream != null) {
 					// читаем ответ сервера
 					responseStream.BeginRead(requestState.BufferRead, 0, BufferSize, result => {
-						return;
+						try {
+							responseStream.EndRead(result);
+						} catch (Exception ex) {
+							SLogger.LogException(ex);
+						}
+						responseStream.Close();
 					}, requestState);
 				}
 			} catch (Exception ex) {

@@ -26,7 +26,8 @@ namespace CydaTra.Utils {
 				} catch (Exception ex1) {
 					SLogger.LogException(ex1);
 				}
-			} else if (string.IsNullOrEmpty(timestamp) == false) {
+			}
+			if (res == false && string.IsNullOrEmpty(timestamp) == false) {
 				try {
 					dt = DateTime.ParseExact(timestamp, "dd.MM.yyyy H:mm:ss", CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal);
 					res = true;
@@ -188,6 +189,7 @@ namespace CydaTra.Utils {
 								}
 								Array.Sort(files);
 								store.DeleteFile(files[1]);
+								files = store.GetFileNames();
 							}
 						}
 					}

@@ -109,5 +109,12 @@ public class MediaTests
         Assert.Equal(new[] { 0L, TimeSpan.FromMilliseconds(20).Ticks }, samples.Select(s => s.Timestamp));
         // WAVEFORMATEX: PCM, 1 channel, 8000 Hz, 16000 B/s, align 2, 16 bits, no extra bytes.
         Assert.Equal("01000100401F0000803E000002001000" + "0000", samples[0].CodecData);
+
+        // A first frame without sound bytes fails its sample's thread, which must not take the process down.
+        var empty = new BrirarelAudioMediaStreamSource();
+        new MediaElement().SetSource(empty);
+        empty.GetQueue().Enqueue(new SoundFrameInfo { Frame = Array.Empty<byte>(), SoundFormat = AudioCodec.G711U });
+        Thread.Sleep(300);
+        Assert.Equal(0, empty.GetQueue().Count);
     }
 }

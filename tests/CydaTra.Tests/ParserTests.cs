@@ -1,5 +1,6 @@
 using System.Text;
 using CydaTra.BrirarelManagerFiles;
+using CydaTra.Utils;
 using Xunit;
 
 namespace CydaTra.Tests;
@@ -49,5 +50,6 @@ public class ParserTests
         Assert.True(utils.TryParseEnum("g711u", out AudioCodec codec));
         Assert.Equal(AudioCodec.G711U, codec);
         Assert.False(utils.TryParseEnum("/g711u", out codec));
+        Assert.True(0d.IsEqual(0d));
     }
 }

@@ -59,5 +59,9 @@ public class QueueTests
         queue.Clear();
         Assert.False(queue.HasData(t0.AddSeconds(10)));
         Assert.Null(queue.Dequeue(t0.AddSeconds(10)));
+
+        var sound = new TimeBufferingQueue<SoundFrameInfo>(t0, 3, 100);
+        sound.Enqueue(t0, new SoundFrameInfo { Frame = new byte[160], SoundFormat = AudioCodec.G711U });
+        Assert.Equal(AudioCodec.G711U, sound.Dequeue(t0.AddMilliseconds(80)).SoundFormat);
     }
 }

@@ -1,3 +1,4 @@
+using System.Text;
 using CydaTra.BrirarelManagerFiles;
 using CydaTra.ConfigObjects;
 using CydaTra.Utils;
@@ -43,6 +44,26 @@ public class ServerJobTests : IClassFixture<StandIn>
         Assert.Equal(Status.IncorrectLogin, _standIn.Login(PlatformDependentCreator.Instance.GetBrirarelManager(), "admin", "wrong"));
         Assert.Equal(Status.MobileDenied, _standIn.Login(PlatformDependentCreator.Instance.GetBrirarelManager(), "desk", "desk"));
         Assert.Equal(Status.Fail, _standIn.Login(PlatformDependentCreator.Instance.GetBrirarelManager(), scheme: "https"));
+        _standIn.LoggedIn(StandIn.OddLogin, StandIn.OddPassword).SendDeleteUserSession();
+
+        // A name whose UTF-8 bytes come in two reads; a configuration that cannot be read; an answer cut short.
+        var good = $"<Configuration>\n  <Servers />\n  <Channels>\n    <ChannelInfo Id=\"{Guid.NewGuid()}\" Name=\"Tür\" AttachedToServer=\"{Guid.NewGuid()}\" IsDisabled=\"false\"><Streams /></ChannelInfo>\n  </Channels>\n</Configuration>";
+        var bodies = new[] { good, "<Configuration>\n  <Servers />\n  <Channels>\n    <ChannelInfo IsDisabled=\"false\" />\n  </Channels>\n</Configuration>", good }.Select(Encoding.UTF8.GetBytes).ToArray();
+        using var raw = new RawServer((n, s) =>
+        {
+            var body = bodies[n - 1];
+            var split = Array.IndexOf(body, (byte)0xC3) + 1;
+            RawServer.Write(s, $"HTTP/1.1 200 OK\r\nContent-Length: {body.Length + (n == 3 ? 100 : 0)}\r\nConnection: close\r\n\r\n");
+            s.Write(body, 0, split);
+            s.Flush();
+            Thread.Sleep(300);
+            s.Write(body, split, body.Length - split);
+        });
+        manager = PlatformDependentCreator.Instance.GetBrirarelManager();
+        Assert.Equal(Status.Ok, _standIn.Login(manager, port: raw.Port));
+        Assert.Equal("Tür", Assert.Single(manager.ServerConfig.AvailableChannels).Name);
+        Assert.Equal(Status.Fail, _standIn.Login(PlatformDependentCreator.Instance.GetBrirarelManager(), port: raw.Port));
+        Assert.Equal(Status.Fail, _standIn.Login(PlatformDependentCreator.Instance.GetBrirarelManager(), port: raw.Port));
     }
 
     [Fact]
@@ -61,7 +82,7 @@ public class ServerJobTests : IClassFixture<StandIn>
     [Fact]
     public void LiveVideoAndInfoReachTheSubscriber()
     {
-        var manager = _standIn.LoggedIn();
+        var manager = _standIn.LoggedIn(StandIn.OddLogin, StandIn.OddPassword);
         var channel = manager.GetFrameChannel(_standIn.ChannelId("Parking"));
         var viewer = Guid.NewGuid();
         var video = new FrameQueue<FrameInfo>(100);
@@ -74,7 +95,51 @@ public class ServerJobTests : IClassFixture<StandIn>
         Assert.All(frames, f => Assert.Equal("image/jpeg", f.ContentType));
         Assert.All(frames, f => Assert.InRange(f.TimeStamp, DateTime.UtcNow.AddSeconds(-10), DateTime.UtcNow));
         Assert.Contains("Parking", Assert.Single(StandIn.Take(info, i => i.Count >= 1)));
+
+        // Update requests let their connections go.
+        Assert.True(_standIn.ConnectionsKeptBy(manager.UpdateCameras) < 5);
         Leave(manager, channel, viewer);
+    }
+
+    [Fact]
+    public void DataConnectionIsRenewedAfterABadPartButNotAfterStop()
+    {
+        SynchronizationContext.SetSynchronizationContext(null);
+        const string head = "HTTP/1.1 200 OK\r\nContent-Type: multipart/x-mixed-replace; boundary=b\r\nConnection: close\r\n\r\n";
+        static string Part(string queryId) => $"--b\r\nContent-Type: image/jpeg\r\nContent-Length: 3\r\nQueryId: {queryId}\r\n\r\nabc\r\n";
+        using var steady = new RawServer((n, s) =>
+        {
+            RawServer.Write(s, head);
+            for (var i = 0; i < 400; i++, Thread.Sleep(50))
+                RawServer.Write(s, Part(Guid.NewGuid().ToString()));
+        });
+        using var faulty = new RawServer((n, s) =>
+        {
+            RawServer.Write(s, head);
+            if (n == 1)
+            {
+                RawServer.Write(s, Part("none"));
+                Thread.Sleep(20000);
+            }
+        });
+        var busy = new FrameReceiver { Source = new Uri($"http://127.0.0.1:{steady.Port}/data?login=a") };
+        var receiver = new FrameReceiver { Source = new Uri($"http://127.0.0.1:{faulty.Port}/data?login=a") };
+        busy.Start();
+        receiver.Start();
+
+        // A part with a malformed query id ends its connection; the silence after it brings a new one,
+        // however busy another receiver is.
+        var deadline = DateTime.UtcNow.AddSeconds(15);
+        while (faulty.Connections < 2 && DateTime.UtcNow < deadline)
+            Thread.Sleep(100);
+        Assert.Equal(2, faulty.Connections);
+
+        // The new connection ends at once; a stop while the receiver waits to reconnect holds.
+        Thread.Sleep(500);
+        receiver.Stop();
+        busy.Stop();
+        Thread.Sleep(3000);
+        Assert.Equal(2, faulty.Connections);
     }
 
     [Fact]
@@ -144,7 +209,7 @@ public class ServerJobTests : IClassFixture<StandIn>
     [Fact]
     public void ArchiveFragmentsComeFromEveryServer()
     {
-        var manager = _standIn.LoggedIn();
+        var manager = _standIn.LoggedIn(StandIn.OddLogin, StandIn.OddPassword);
         var fragments = Query(manager, "Parking");
         Assert.Equal(2, fragments.Count);
         Assert.True(fragments[0].ToTime < fragments[1].FromTime);
@@ -155,8 +220,12 @@ public class ServerJobTests : IClassFixture<StandIn>
     [Fact]
     public void PtzCapsAndPresetsArriveAndPresetMovesTheCamera()
     {
-        var manager = _standIn.LoggedIn();
+        var manager = _standIn.LoggedIn(StandIn.OddLogin, StandIn.OddPassword);
         var ptz = manager.GetPtzRequester(_standIn.ChannelId("Gate"));
+        // Before the capabilities arrive, Zoom and Move have nothing to go by.
+        ptz.Zoom(0);
+        ptz.Move(0, 0);
+        ptz.Stop();
         var presets = new ManualResetEventSlim(ptz.Presets != null);
         ptz.GotPtzPresets += (s, e) => presets.Set();
         Assert.True(presets.Wait(5000));
@@ -178,6 +247,9 @@ public class ServerJobTests : IClassFixture<StandIn>
         ptz.SetAutoFocus();
         const string moved = "Pan=\"-20\" Tilt=\"30\" Zoom=\"4\" Focus=\"0\" AutoFocus=\"true\"";
         Assert.Contains(StandIn.Take(info, i => i.Any(m => m.Contains(moved))), m => m.Contains(moved));
+
+        // Commands let their connections go.
+        Assert.True(_standIn.ConnectionsKeptBy(ptz.SetAutoFocus) < 5);
         Leave(manager, channel, viewer);
     }
 
