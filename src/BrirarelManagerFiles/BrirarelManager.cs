@@ -39,6 +39,8 @@ namespace CydaTra.BrirarelManagerFiles
     }
     public class BrirarelMultyServerManager : BrirarelManager
     {
+        private Dictionary<Guid, string> _serverToParamsDict;
+
         #region Overrides of BrirarelManager
 
         public override void UpdateCameras()
@@ -51,6 +53,7 @@ namespace CydaTra.BrirarelManagerFiles
             lock (FrameChannels)
             {
                 Dictionary<Guid, string> serverToParamsDict = CreateQueryParamsForMultipleServers();
+                _serverToParamsDict = serverToParamsDict;
                 UpdateFrameReceivers(serverToParamsDict);
             }
         }
@@ -108,7 +111,7 @@ namespace CydaTra.BrirarelManagerFiles
                                                 FrameReceiver recvr = obj as FrameReceiver;
                                                 if (recvr == null) return;
                                                 var serverUrl = GetServerUrlByServerId(recvr.ServerId);
-                                                var queryPrms = serverToParamsDict[recvr.ServerId];
+                                                var queryPrms = _serverToParamsDict[recvr.ServerId];
                                                 request.Start(serverUrl, Username, Password, recvr.SessionId, queryPrms, UserType);
                                             };
                     receiver.InfoReady += frameReceiver_InfoReady;

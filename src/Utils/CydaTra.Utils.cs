@@ -103,6 +103,7 @@ namespace CydaTra.Utils {
 		public void Clear() {
 			lock (QueueLocker) {
 				Queue.Clear();
+				_wh.Reset();
 			}
 		}
 	}

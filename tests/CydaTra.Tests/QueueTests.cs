@@ -25,6 +25,10 @@ public class QueueTests
         Assert.Equal(2, taken);
         Assert.Equal(new[] { 3, 4, 5 }, new[] { queue.Dequeue(), queue.Dequeue(), queue.Dequeue() });
         Assert.False(queue.GetWaitHandle().WaitOne(0));
+
+        queue.Enqueue(6);
+        queue.Clear();
+        Assert.False(queue.GetWaitHandle().WaitOne(0));
     }
 
     [Fact]

@@ -3,6 +3,7 @@ using CydaTra.BrirarelManagerFiles;
 using CydaTra.ConfigObjects;
 using CydaTra.Utils;
 using Status = CydaTra.ConfigLoadedEventArgs.StatusResult;
+using VideoServer;
 using Xunit;
 
 namespace CydaTra.Tests;
@@ -99,6 +100,26 @@ public class ServerJobTests : IClassFixture<StandIn>
         // Update requests let their connections go.
         Assert.True(_standIn.ConnectionsKeptBy(manager.UpdateCameras) < 5);
         Leave(manager, channel, viewer);
+    }
+
+    [Fact]
+    public void InfoResumesWhenTheServerComesBack()
+    {
+        var standIn = new StandIn();
+        var manager = standIn.LoggedIn();
+        var channel = manager.GetFrameChannel(standIn.ChannelId("Parking"));
+        var info = new FrameQueue<string>(10);
+        channel.AttachVideoQueue(Guid.NewGuid(), new FrameQueue<FrameInfo>(100), info);
+        manager.UpdateCameras();
+        Assert.Single(StandIn.Take(info, i => i.Count >= 1));
+        // A later update gives the channel new query ids; the new connection after a restart must carry them.
+        manager.UpdateCameras();
+        Thread.Sleep(500);
+        standIn.Dispose();
+        using var again = new StandInServer(standIn.Settings) { Log = TextWriter.Null };
+        again.Start();
+        info.Clear();
+        Assert.Contains(StandIn.Take(info, i => i.Any(m => m != null), 15), m => m != null && m.Contains("Parking"));
     }
 
     [Fact]
