@@ -28,7 +28,7 @@ namespace CydaTra
 				try
 				{
 					string server = serverUris[sid];
-					if (!server.StartsWith("http://"))
+					if (!server.StartsWith("http"))
                     {
 						server = "http://" + server;
 					}
