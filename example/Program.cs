@@ -31,7 +31,7 @@ foreach (var server in config.Servers.Values)
     Console.WriteLine($"Server {server.Name} at {server.ConnectionUrl}");
 var archiveConverter = new EnabledConverter();
 foreach (var c in config.AvailableChannels)
-    Console.WriteLine($"Channel {c.Name} ({c.Description}): main {c.MainStreamFormat}, alternative {c.AlternativetreamFormat}, " +
+    Console.WriteLine($"Channel {c.Name} ({c.Description}): main {c.MainStreamFormat}, alternative {c.AlternativeStreamFormat}, " +
                       $"rotation {c.GetRotationDegree()}, sound {c.IsSoundOn}, PTZ {c.IsPtzOn}, archive {archiveConverter.Convert(c, typeof(bool), null, null)}");
 Console.WriteLine($"Security tree: objects {string.Join(", ", config.RootSecObject.GetChildSecObjects().Select(o => o.Name))}; " +
                   $"channels {string.Join(", ", config.RootSecObject.GetChildChannels().Select(id => config.AvailableChannels.First(c => c.Id == id).Name))}");

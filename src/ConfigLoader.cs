@@ -257,12 +257,12 @@ namespace CydaTra
 
             var strSecObjectInfosStack = new Stack<string>();
             strSecObjectInfosStack.Push(strRootSecObject); // strings stack
-            var securesitObjectInfosStack = new Stack<XmlSecObjectInfo>();
-            securesitObjectInfosStack.Push(rootSecObject); // object stack
+            var secObjectInfosStack = new Stack<XmlSecObjectInfo>();
+            secObjectInfosStack.Push(rootSecObject); // object stack
 
             while (strSecObjectInfosStack.Count > 0)
             {
-                ReadNextSecObject(strSecObjectInfosStack, securesitObjectInfosStack);
+                ReadNextSecObject(strSecObjectInfosStack, secObjectInfosStack);
             }
         }
 
@@ -347,11 +347,11 @@ namespace CydaTra
                     continue;
                 }
 
-                string charId = channelsReader.GetAttribute("Id");
+                string strId = channelsReader.GetAttribute("Id");
                 
                 var channel = new ChannelDescription
                 {
-                    Id = Guid.Parse(charId),
+                    Id = Guid.Parse(strId),
                     Name = channelsReader.GetAttribute("Name"),
                     Description = UnescapeString(channelsReader.GetAttribute("Description")),
                     DeviceInfo = channelsReader.GetAttribute("DeviceInfo"),
@@ -377,7 +377,7 @@ namespace CydaTra
                         }
                         else
                         {
-                            channel.AlternativetreamFormat = streamFormat;
+                            channel.AlternativeStreamFormat = streamFormat;
                         }
                     }
 
@@ -463,7 +463,7 @@ namespace CydaTra
         #endregion
     }
 
-    internal class WebClientConfugLoader : ConfigLoader
+    internal class WebClientConfigLoader : ConfigLoader
     {
         #region Fields
 
@@ -481,7 +481,7 @@ namespace CydaTra
         #endregion
     }
 
-    internal class WinPhoneConfugLoader : ConfigLoader
+    internal class WinPhoneConfigLoader : ConfigLoader
     {
         #region Fields
 
@@ -505,7 +505,7 @@ namespace CydaTra
 
         public IConfigLoader GetConfigLoader()
         {
-            return new WebClientConfugLoader();
+            return new WebClientConfigLoader();
         }
 
         #endregion
@@ -517,7 +517,7 @@ namespace CydaTra
 
         public IConfigLoader GetConfigLoader()
         {
-            return new WinPhoneConfugLoader();
+            return new WinPhoneConfigLoader();
         }
 
         #endregion

@@ -67,7 +67,7 @@ namespace CydaTra
         public Guid RealTimeQueryId { get { return _realTimeQueryId; } }
 		public Guid ArchiveQueryId { get { return _archiveQueryId; } }
 		public Guid InfoQueryId { get { return _infoQueryId; } }
-        public Guid AdvancedQuertid { get { return _advancedQueryId; } }
+        public Guid AdvancedQueryId { get { return _advancedQueryId; } }
 
         public event EventHandler VideoNotSupported;
 
@@ -486,10 +486,10 @@ namespace CydaTra
                 queryParams.streamtype = "main";
                 rawh264 = true;
             }
-            else if (Description.AlternativetreamFormat != VideoStreamFormats.NotSelected)
+            else if (Description.AlternativeStreamFormat != VideoStreamFormats.NotSelected)
             {
                 queryParams.streamtype = "alternative";
-                rawh264 = _altStreamVideoSupported && Description.AlternativetreamFormat == VideoStreamFormats.H264;
+                rawh264 = _altStreamVideoSupported && Description.AlternativeStreamFormat == VideoStreamFormats.H264;
             }
             else if (Description.RequestH264() && _mainStreamVideoSupported && Description.MainStreamFormat == VideoStreamFormats.H264)
             {

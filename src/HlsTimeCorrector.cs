@@ -25,7 +25,7 @@ namespace CydaTra
             _fpsReal = new HlsFpsHelper(avgFrameInterval, minFps: 1, maxFps: 30);
             _waitFirstFrame = true;
         }
-        public DateTime CorrecTime(DateTime frameTime)
+        public DateTime CorrectTime(DateTime frameTime)
         {
             if (_waitFirstFrame)
             {

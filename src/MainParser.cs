@@ -66,14 +66,14 @@ namespace CydaTra
 
         private bool ReadHeader()
         {
-            bool headerFinished1 = false;
+            bool headerFinished = false;
 
             int currStart = currentPos;
             int currEnd = currentPos;
 
             int i = currentPos + 1;
 
-            while (!headerFinished1 && i < dataSize)
+            while (!headerFinished && i < dataSize)
             {
                 if (buffer[currStart] == 13 && buffer[i] == 10)
                 {
@@ -100,19 +100,19 @@ namespace CydaTra
 
                     if (line.StartsWith("content-type", StringComparison.OrdinalIgnoreCase))
                     {
-                        String[] params1 = line.Split(':');
-                        if (params1.Length > 1)
+                        String[] contentTypeParams = line.Split(':');
+                        if (contentTypeParams.Length > 1)
                         {
-                            contentType = params1[1].Trim();
+                            contentType = contentTypeParams[1].Trim();
                         }
                     }
                     
                     if(line.StartsWith("subcontent-type", StringComparison.OrdinalIgnoreCase))
                     {
-                        String[] params2 = line.Split(':');
-                        if (params2.Length > 1) 
+                        String[] subContentTypeParams = line.Split(':');
+                        if (subContentTypeParams.Length > 1) 
                         {
-                            SubContentType = params2[1].Trim();
+                            SubContentType = subContentTypeParams[1].Trim();
                         }
                     }
                     
@@ -151,20 +151,20 @@ namespace CydaTra
 
                     if (line.StartsWith("QueryId", StringComparison.OrdinalIgnoreCase))
                     {
-                        String[] params2 = line.Split(':');
-                        if (params2.Length > 1) {
-                            queryId = params2[1].Trim();
+                        String[] queryIdParams = line.Split(':');
+                        if (queryIdParams.Length > 1) {
+                            queryId = queryIdParams[1].Trim();
                         }
                     }
 
-                    headerFinished1 = (line == "") && contentLength > 0;
+                    headerFinished = (line == "") && contentLength > 0;
                 }
 
                 currStart = i;
                 i++;
             }
 
-            if (headerFinished1)
+            if (headerFinished)
             {
                 currentPos = i;
                 tailSize = dataSize - currentPos;
@@ -172,7 +172,7 @@ namespace CydaTra
             else
                 contentLength = -1;
 
-            return headerFinished1;
+            return headerFinished;
         }
         #endregion
 

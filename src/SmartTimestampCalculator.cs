@@ -16,7 +16,7 @@ namespace CydaTra
 
         public override long CalcTimestamp(DateTime frameTimestamp)
         {
-            var corrected = _timeCorrector.CorrecTime(frameTimestamp);
+            var corrected = _timeCorrector.CorrectTime(frameTimestamp);
             
             if (!_firstTimestamp.HasValue)
                 _firstTimestamp = corrected;

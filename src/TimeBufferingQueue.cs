@@ -89,8 +89,8 @@ namespace CydaTra
                 var pair = new ReferencedTimedData<T>(dequeueTime,
                                                       (T) ((IReferencedData) data).CreateReferencedCopy());
 
-                var willDeququeue = _queue.Count == _maxQueueSize;
-                if (willDeququeue)
+                var willDequeue = _queue.Count == _maxQueueSize;
+                if (willDequeue)
                 {
                     using (_queue.Dequeue())
                     {

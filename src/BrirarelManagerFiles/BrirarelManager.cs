@@ -184,7 +184,7 @@ namespace CydaTra.BrirarelManagerFiles
             };
         }
 
-        protected void CreatePtzRequsters()
+        protected void CreatePtzRequesters()
         {
             System.Threading.ThreadPool.QueueUserWorkItem(a =>
             {
@@ -248,7 +248,7 @@ namespace CydaTra.BrirarelManagerFiles
             ServerConfig = arg.ServerConfig;
             if (ConfigLoadedEvent !=null) ConfigLoadedEvent(source, arg);
             if (ServerConfig!= null)
-            CreatePtzRequsters();
+            CreatePtzRequesters();
         }
 
         private string CreateQueryParams()
@@ -381,7 +381,7 @@ namespace CydaTra.BrirarelManagerFiles
                 {
                     foreach (var channel in FrameChannels.Values)
                     {
-                        if (channel.RealTimeQueryId != args.Data.QueryId && channel.ArchiveQueryId != args.Data.QueryId && channel.AdvancedQuertid != args.Data.QueryId)
+                        if (channel.RealTimeQueryId != args.Data.QueryId && channel.ArchiveQueryId != args.Data.QueryId && channel.AdvancedQueryId != args.Data.QueryId)
                             continue;
                         if (args.Data.IsSound)
                         {

@@ -15,7 +15,7 @@ namespace CydaTra.ConfigObjects
         public bool AllowedArchive { get; set; }
         public bool IsArchivingEnabled { get; set; }
         public VideoStreamFormats MainStreamFormat { get; set; }
-        public VideoStreamFormats AlternativetreamFormat { get; set; }
+        public VideoStreamFormats AlternativeStreamFormat { get; set; }
         public bool DisableH264 { get; set; }
         public RotationModes MainStreamRotationMode { get; set; }
         public RotationModes AltStreamRotationMode { get; set; }
@@ -41,7 +41,7 @@ namespace CydaTra.ConfigObjects
             }
 
             // If channel uses H264
-            if (AlternativetreamFormat == VideoStreamFormats.H264 || MainStreamFormat == VideoStreamFormats.H264)
+            if (AlternativeStreamFormat == VideoStreamFormats.H264 || MainStreamFormat == VideoStreamFormats.H264)
             {
                 return true;
             }
@@ -51,7 +51,7 @@ namespace CydaTra.ConfigObjects
 
         public bool RequestAlternativeStream()
         {
-            return AlternativetreamFormat == VideoStreamFormats.H264;
+            return AlternativeStreamFormat == VideoStreamFormats.H264;
         }
 
         private RotationModes GetRotationMode()

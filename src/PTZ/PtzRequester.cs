@@ -53,10 +53,10 @@ namespace CydaTra.PTZ
 
         private void GetCaps()
         {
-            string requsetUri = _serverUri + "/ptz?login=" + _login + "&password=" + _password + "&usertype=" + _userType + "&channelid=" + _channelId + "&command=getcapabilities&random="+Guid.NewGuid();
+            string requestUri = _serverUri + "/ptz?login=" + _login + "&password=" + _password + "&usertype=" + _userType + "&channelid=" + _channelId + "&command=getcapabilities&random="+Guid.NewGuid();
             var wc = WebRequestFactory.CreateWebClient();
             wc.DownloadStringCompleted += wc_DownloadCapsStringCompleted;
-            wc.DownloadStringAsync(new Uri(requsetUri));
+            wc.DownloadStringAsync(new Uri(requestUri));
         }
 
         void wc_DownloadCapsStringCompleted(object sender, DownloadStringCompletedEventArgs e)
@@ -98,10 +98,10 @@ namespace CydaTra.PTZ
 
         private void GetPresets()
         {
-            string requsetUri = _serverUri + "/ptz?login=" + _login + "&password=" + _password + "&usertype=" + _userType + "&channelid=" + _channelId + "&command=getpresets&random=" + Guid.NewGuid();
+            string requestUri = _serverUri + "/ptz?login=" + _login + "&password=" + _password + "&usertype=" + _userType + "&channelid=" + _channelId + "&command=getpresets&random=" + Guid.NewGuid();
             var wc = WebRequestFactory.CreateWebClient();
             wc.DownloadStringCompleted += wc_DownloadPresetsStringCompleted;
-            wc.DownloadStringAsync(new Uri(requsetUri));
+            wc.DownloadStringAsync(new Uri(requestUri));
         }
 
         void wc_DownloadPresetsStringCompleted(object sender, DownloadStringCompletedEventArgs e)

@@ -33,34 +33,34 @@ namespace CydaTra.UserSession {
 			_userSessionId = userSessionId;
 		}
 		public void DeleteUserSession() {
-			var serverUrl = string.Format("{0}/delete_session?login={1}&password={2}&random={3}&sessionid={4}", _serverUrl, Uri.EscapeDataString(_username ?? string.Empty), Uri.EscapeDataString(_password ?? string.Empty), Guid.NewGuid(), _userSessionId);
-			SendRequest(serverUrl);
+			var requestUrl = string.Format("{0}/delete_session?login={1}&password={2}&random={3}&sessionid={4}", _serverUrl, Uri.EscapeDataString(_username ?? string.Empty), Uri.EscapeDataString(_password ?? string.Empty), Guid.NewGuid(), _userSessionId);
+			SendRequest(requestUrl);
 			_keepAliveTimer.Stop();
 		}
 		private void UpdateUserSession() {
-			var serverUrl = string.Format("{0}/session_keep_alive?login={1}&password={2}&random={3}&sessionid={4}", _serverUrl, Uri.EscapeDataString(_username ?? string.Empty), Uri.EscapeDataString(_password ?? string.Empty), Guid.NewGuid(), _userSessionId);
-			SendRequest(serverUrl);
+			var requestUrl = string.Format("{0}/session_keep_alive?login={1}&password={2}&random={3}&sessionid={4}", _serverUrl, Uri.EscapeDataString(_username ?? string.Empty), Uri.EscapeDataString(_password ?? string.Empty), Guid.NewGuid(), _userSessionId);
+			SendRequest(requestUrl);
 		}
-		private void SendRequest(string serverUrl) {
+		private void SendRequest(string requestUrl) {
 			ThreadPool.QueueUserWorkItem(_ => {
 				try {
 					WebRequest.RegisterPrefix("http://", WebRequestCreator.ClientHttp);
 					WebRequest.RegisterPrefix("http:", WebRequestCreator.ClientHttp);
 					WebRequest.RegisterPrefix("https://", WebRequestCreator.ClientHttp);
 					WebRequest.RegisterPrefix("https:", WebRequestCreator.ClientHttp);
-					var httpWebRequest = (HttpWebRequest)WebRequestFactory.Create(new Uri(serverUrl));
+					var httpWebRequest = (HttpWebRequest)WebRequestFactory.Create(new Uri(requestUrl));
 					var requestState = new RequestState {
 						Request = httpWebRequest
 					};
 					if (httpWebRequest != null) {
-						httpWebRequest.BeginGetResponse(ConfigRespCallback, requestState);
+						httpWebRequest.BeginGetResponse(SessionRespCallback, requestState);
 					}
 				} catch (Exception ex) {
 					SLogger.LogException(ex);
 				}
 			});
 		}
-		private static void ConfigRespCallback(IAsyncResult ar) {
+		private static void SessionRespCallback(IAsyncResult ar) {
 			var requestState = (RequestState)ar.AsyncState;
 			try {
 				var responseStream = requestState.Request.EndGetResponse(ar).GetResponseStream();

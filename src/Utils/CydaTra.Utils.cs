@@ -232,12 +232,12 @@ namespace CydaTra.Utils {
 			var dt = DateTime.UtcNow;
 			// если это возможно получаем один из вариантов дат, если нет - то текущее время
 			// приоритет: 1. binaryTimestamp, 2. zonedTimeStamp, 3. timestamp
-			if (TryParseBinariTimestamp(binaryTimestamp, ref dt)) {
+			if (TryParseBinaryTimestamp(binaryTimestamp, ref dt)) {
 				return dt;
 			}
 			return ParseStringTimestamp(zonedTimeStamp, timestamp);
 		}
-		protected bool TryParseBinariTimestamp(string binaryTimestamp, ref DateTime res) {
+		protected bool TryParseBinaryTimestamp(string binaryTimestamp, ref DateTime res) {
 			if (string.IsNullOrEmpty(binaryTimestamp) == false) {
 				try {
 					res = DateTime.FromBinary(long.Parse(binaryTimestamp));
@@ -280,7 +280,7 @@ namespace CydaTra.Utils {
 	public class XmlHelper {
 		public XmlHelper(string xmlText) {
 			_xDocument = XDocument.Parse(xmlText);
-			_nameSpace = ParseXmlNamespase();
+			_nameSpace = ParseXmlNamespace();
 		}
 		private readonly XDocument _xDocument;
 		private readonly string _nameSpace;
@@ -289,7 +289,7 @@ namespace CydaTra.Utils {
 				return _nameSpace;
 			}
 		}
-		private string ParseXmlNamespase() {
+		private string ParseXmlNamespace() {
 			if (_xDocument.Root == null) {
 				return string.Empty;
 			}

@@ -4,8 +4,8 @@ namespace CydaTra.Utils
     {
         public object Convert(object value, System.Type targetType, object parameter, System.Globalization.CultureInfo culture)
         {
-            var vlist = value as CydaTra.ConfigObjects.ChannelDescription;
-            return vlist != null && (vlist.IsArchivingEnabled && vlist.AllowedArchive);
+            var channel = value as CydaTra.ConfigObjects.ChannelDescription;
+            return channel != null && (channel.IsArchivingEnabled && channel.AllowedArchive);
         }
 
         public object ConvertBack(object value, System.Type targetType, object parameter, System.Globalization.CultureInfo culture)

@@ -21,7 +21,7 @@ public class ConfigHelperTests
         var mjpeg = new ChannelDescription { MainStreamFormat = VideoStreamFormats.MJPEG, MainStreamRotationMode = RotationModes.By90ClockwiseDegree };
         var main = new ChannelDescription { MainStreamFormat = VideoStreamFormats.H264, MainStreamRotationMode = RotationModes.By90ClockwiseDegree,
                                             AltStreamRotationMode = RotationModes.By180Degree };
-        var alt = new ChannelDescription { AlternativetreamFormat = VideoStreamFormats.H264, AltStreamRotationMode = RotationModes.By90AntiClockwiseDegree };
+        var alt = new ChannelDescription { AlternativeStreamFormat = VideoStreamFormats.H264, AltStreamRotationMode = RotationModes.By90AntiClockwiseDegree };
         Assert.Equal((false, false, 0), (mjpeg.RequestH264(), mjpeg.RequestAlternativeStream(), mjpeg.GetRotationDegree()));
         Assert.Equal((true, false, 90), (main.RequestH264(), main.RequestAlternativeStream(), main.GetRotationDegree()));
         Assert.Equal((true, true, 270), (alt.RequestH264(), alt.RequestAlternativeStream(), alt.GetRotationDegree()));

@@ -15,7 +15,7 @@ public class FrameChannelTests
         new FrameInfo { Frame = sps.Concat(new byte[] { 0, 0, 0, 1, 0x65, 0x88 }).ToArray(), ContentType = "video/h264; I-frame" };
 
     internal static ChannelDescription H264Channel() =>
-        new ChannelDescription { Id = Guid.NewGuid(), Name = "cam", MainStreamFormat = VideoStreamFormats.H264, AlternativetreamFormat = VideoStreamFormats.MJPEG };
+        new ChannelDescription { Id = Guid.NewGuid(), Name = "cam", MainStreamFormat = VideoStreamFormats.H264, AlternativeStreamFormat = VideoStreamFormats.MJPEG };
 
     [Fact]
     public void KeyFrameOver1080pRaisesVideoNotSupportedAndTurnsH264Off()
@@ -81,7 +81,7 @@ public class FrameChannelTests
         var live = queries[0];
         Assert.Equal((channel.RealTimeQueryId, false, "alternative", "false", "320", "240", "5", null), (live.QueryId, live.IsArchive, live.streamtype, live.rawh264, live.resolutionx, live.resolutiony, live.fps, live.fullscreen));
         // The H.264 channel also asks for one JPEG frame now, and info about the channel.
-        Assert.Equal((channel.AdvancedQuertid, "true", "", "false"), (queries[1].QueryId, queries[1].oneframeonly, queries[1].starttime, queries[1].rawh264));
+        Assert.Equal((channel.AdvancedQueryId, "true", "", "false"), (queries[1].QueryId, queries[1].oneframeonly, queries[1].starttime, queries[1].rawh264));
         Assert.Equal((channel.InfoQueryId, "true"), (queries[2].QueryId, queries[2].isinfochannel));
 
         var full = Guid.NewGuid();
@@ -114,7 +114,7 @@ public class FrameChannelTests
         // One archive frame of an H.264 channel is asked for by the one-frame request alone.
         channel.AttachVideoArchiveQueue(Guid.NewGuid(), new FrameQueue<FrameInfo>(), start, oneFrameOnly: true);
         var single = Assert.Single(channel.GetQueriedChannels());
-        Assert.Equal((channel.AdvancedQuertid, "true", true), (single.QueryId, single.oneframeonly, single.IsArchive));
+        Assert.Equal((channel.AdvancedQueryId, "true", true), (single.QueryId, single.oneframeonly, single.IsArchive));
 
         // Archive sound comes under the archive query; live video keeps the live query's id.
         var viewer = Guid.NewGuid();

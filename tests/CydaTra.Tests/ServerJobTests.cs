@@ -34,7 +34,7 @@ public class ServerJobTests : IClassFixture<StandIn>
         Assert.Equal(new[] { "Gate", "Roof 4K", "Parking" }, config.AvailableChannels.Select(c => c.Name));
         var gate = config.AvailableChannels[0];
         Assert.Equal("Front gate, north side", gate.Description);
-        Assert.Equal((VideoStreamFormats.H264, VideoStreamFormats.MJPEG, RotationModes.By90ClockwiseDegree), (gate.MainStreamFormat, gate.AlternativetreamFormat, gate.AltStreamRotationMode));
+        Assert.Equal((VideoStreamFormats.H264, VideoStreamFormats.MJPEG, RotationModes.By90ClockwiseDegree), (gate.MainStreamFormat, gate.AlternativeStreamFormat, gate.AltStreamRotationMode));
         Assert.True(gate.IsSoundOn && gate.IsPtzOn && gate.AllowedArchive);
         Assert.Equal("Outdoor", Assert.Single(config.RootSecObject.ChildSecObjects).Name);
         Assert.Equal(3, config.RootSecObject.GetChildChannels().Count);
