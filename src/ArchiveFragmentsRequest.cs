@@ -105,8 +105,6 @@ namespace CydaTra
 			        responseStream.Close();
 			        if (rs.RequestData.Length > 0)
 			        {
-			            string strContent = rs.RequestData.ToString();
-
 			            ProcessResp(rs);
 			        }
 			    }

@@ -121,8 +121,6 @@ namespace CydaTra
                 {
                     if (rs.RequestData.Length > 0)
                     {
-                        string strContent = rs.RequestData.ToString();
-
                         ProcessConfigResp(rs);
                     }
                     else

@@ -77,7 +77,7 @@ namespace CydaTra
 
         #region .ctor
 
-        public FrameChannel(ChannelDescription description, int bufferSizeMs = 700)
+        public FrameChannel(ChannelDescription description, int bufferSizeMs = BrirarelManager.DefaultBufferSizeMs)
 		{
 			ChannelId = description.Id;
             IsBufferingOn = true;
@@ -431,11 +431,10 @@ namespace CydaTra
             if (_realTimeSubscribers.Count == 0)
                 return;
 
-            var queryId = _realTimeQueryId;
             var queryParams = new DataQueryChannelParams
                                   {
                                       ChannelId = ChannelId,
-                                      QueryId = queryId,
+                                      QueryId = _realTimeQueryId,
                                       IsArchive = false
                                   };
 

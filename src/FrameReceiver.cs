@@ -197,9 +197,8 @@ namespace CydaTra
             }
         }
 
-        private void ReceiveFramesLoop(object obj)
+        private void ReceiveFramesLoop(Stream stream)
         {
-            var stream = obj as Stream;
             MainParser parser = new MainParser(stream);
 
             while (_streamStatus.StreamActive) {

@@ -59,11 +59,7 @@ namespace CydaTra
         {
             CheckAndResize(portion);
 
-            int readSize = 0;
-
-            int StartTicks = Environment.TickCount;
-            
-            readSize = stream.Read(buffer, dataSize, portion);
+            int readSize = stream.Read(buffer, dataSize, portion);
 
             dataSize += readSize;
             tailSize = dataSize - currentPos;

@@ -86,8 +86,7 @@ namespace CydaTra
             streamAttributes[MediaStreamAttributeKeys.VideoFourCC] = "H264";
             streamAttributes[MediaStreamAttributeKeys.Width] = _width.ToString(CultureInfo.InvariantCulture); 
             streamAttributes[MediaStreamAttributeKeys.Height] = _height.ToString(CultureInfo.InvariantCulture);
-            MediaStreamDescription msd = new MediaStreamDescription(MediaStreamType.Video, streamAttributes);
-            _videoDesc = msd;   
+            _videoDesc = new MediaStreamDescription(MediaStreamType.Video, streamAttributes);
         }
 
         public void SetFrame(FrameInfo frame)

@@ -17,8 +17,7 @@ namespace CydaTra
             double limitedPercentage = avgFramesIntervalMs * 0.5;
             double max = avgFramesIntervalMs + limitedPercentage;
             double min = avgFramesIntervalMs - limitedPercentage;
-            double corrected = min + (max - min) * (limited - minDiff) / (maxDiff - minDiff);
-            return corrected;
+            return min + (max - min) * (limited - minDiff) / (maxDiff - minDiff);
         }
     }
 }

@@ -59,8 +59,7 @@ namespace CydaTra
             {
                 if (queryId != null)
                     return queryId;
-                Guid guid = default(Guid);
-                return guid.ToString();
+                return Guid.Empty.ToString();
             }
         }
 
@@ -79,8 +78,6 @@ namespace CydaTra
                 {
                     String line = Encoding.UTF8.GetString(buffer, currEnd, currStart - currEnd);
                     currEnd = i + 1;
-
-                    line.ToLower();
 
                     if (line.StartsWith("content-length", StringComparison.OrdinalIgnoreCase))
                     {

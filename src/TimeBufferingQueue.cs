@@ -24,9 +24,8 @@ namespace CydaTra
 
         public IReferencedData CreateReferencedCopy()
         {
-            var pair = new ReferencedTimedData<T>(Time,
-                                                  (T) Value.CreateReferencedCopy());
-            return pair;
+            return new ReferencedTimedData<T>(Time,
+                                              (T) Value.CreateReferencedCopy());
         }
     }
 
@@ -87,7 +86,7 @@ namespace CydaTra
                 }
 
                 var pair = new ReferencedTimedData<T>(dequeueTime,
-                                                      (T) ((IReferencedData) data).CreateReferencedCopy());
+                                                      (T) data.CreateReferencedCopy());
 
                 var willDequeue = _queue.Count == _maxQueueSize;
                 if (willDequeue)
@@ -156,7 +155,7 @@ namespace CydaTra
                         }
 
                         _lastDequeueTime = now;
-                        return (T) ((IReferencedData) pair.Value).CreateReferencedCopy();
+                        return (T) pair.Value.CreateReferencedCopy();
                     }
                 } 
 

@@ -8,7 +8,7 @@ namespace CydaTra
 
         public static TimestampCalculator Create(bool useSimpleTimestamps)
         {
-            return useSimpleTimestamps ? (TimestampCalculator)new SimpleTimestampCalculator() : new SmartTimestampCalculator();
+            return useSimpleTimestamps ? new SimpleTimestampCalculator() : new SmartTimestampCalculator();
         }
     }
 

@@ -167,7 +167,7 @@ namespace CydaTra.BrirarelManagerFiles
             _utils = PlatformDependentCreator.Instance.GetUtils();
             _delayedUpdateTimer = new System.Threading.Timer(a =>
                                                                  {
-                                                                     _delayedUpdateTimer.Change(-1, -1);
+                                                                     _delayedUpdateTimer.Change(Timeout.Infinite, Timeout.Infinite);
                                                                      try
                                                                      {
                                                                          UpdateCameras();

@@ -75,8 +75,7 @@ namespace CydaTra.PTZ
                 var reader = XmlReader.Create(new StringReader(e.Result));
                 if (cameraCapsSerialiser.CanDeserialize(reader))
                 {
-                    object caps = cameraCapsSerialiser.Deserialize(reader);
-                    var cc = caps as CameraCapabilities;
+                    var cc = cameraCapsSerialiser.Deserialize(reader) as CameraCapabilities;
                     if (cc !=null)
                     {
                         PtzCapabilities = cc.PtzCapabilities;
@@ -120,8 +119,7 @@ namespace CydaTra.PTZ
                 var reader = XmlReader.Create(new StringReader(e.Result));
                 if (presetsSerialiser.CanDeserialize(reader))
                 {
-                    object presetsObject = presetsSerialiser.Deserialize(reader);
-                    Presets = presetsObject as string[];
+                    Presets = presetsSerialiser.Deserialize(reader) as string[];
                 }
             }
             catch (Exception exc)
@@ -175,8 +173,7 @@ namespace CydaTra.PTZ
 
         private static string GetStopUri(string serverUri, string login, string password, Guid channelId, string userType)
         {
-            var stopUri = serverUri + "/ptz?login=" + login + "&password=" + password + "&usertype=" + userType + "&channelid=" + channelId + "&command=stop";
-            return stopUri;
+            return serverUri + "/ptz?login=" + login + "&password=" + password + "&usertype=" + userType + "&channelid=" + channelId + "&command=stop";
         }
 
         private static void PtzLoop(object state)

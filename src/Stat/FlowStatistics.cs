@@ -101,14 +101,12 @@ namespace CydaTra.Stat {
 					var mean = _portionsAvgValuesQueue.Count + 1;
 					var sum = _portionAvgValue + _portionsAvgValuesQueue.Sum();
 					_avg = (sum/mean);
-					var min = _portionsMinValuesQueue.Concat(new[] {
+					_min = _portionsMinValuesQueue.Concat(new[] {
 						_portionMinValue
 					}).Min();
-					_min = min;
-					var max = _portionsMaxValuesQueue.Concat(new[] {
+					_max = _portionsMaxValuesQueue.Concat(new[] {
 						_portionMaxValue
 					}).Max();
-					_max = max;
 					_portionsAvgValuesQueue.Enqueue(_portionAvgValue);
 					_portionsMinValuesQueue.Enqueue(_portionMinValue);
 					_portionsMaxValuesQueue.Enqueue(_portionMaxValue);
